@@ -102,7 +102,7 @@ internal sealed record Screenshot(string Path, string State, int Width, int Heig
             if (shot.State.StartsWith("view-", StringComparison.Ordinal))
             {
                 var vm = new ViewViewModel(new Demo.ViewSession(shot.State), Demo.Boards[0].Name,
-                    toast: _ => { }, keepOpen: false);
+                    rememberBoard: _ => { }, expectedFromDiscovery: false);
                 vm.Start();
                 // Placed far off-screen, out of the taskbar and not activated, so rendering never
                 // shows on or takes focus from the desktop.
@@ -134,18 +134,18 @@ internal sealed record Screenshot(string Path, string State, int Width, int Heig
                 settings.ControlBoards[Demo.Boards[0].Id] = new ControlAnswer { Allowed = true, Name = Demo.Boards[0].Name };
                 settings.ControlBoards[Demo.Boards[2].Id] = new ControlAnswer { Allowed = false, Name = Demo.Boards[2].Name };
             }
-            // runOnUi runs actions inline, because the demo sessions raise their events
+            // post runs actions inline, because the demo sessions raise their events
             // synchronously on this same thread.
             var model = new MainViewModel(
                 settings,
-                onSettingsChanged: () => { },
+                saveSettings: () => { },
                 directory,
                 sessionFactory: cfg => new Demo.Session(cfg, shot.State),
-                monitorsFactory: () => Demo.Monitors,
+                listMonitors: () => Demo.Monitors,
                 () => Task.CompletedTask,
                 appVersion: "0.1.0",
-                selfFingerprint: new string('a', 64),
-                runOnUi: a => a(),
+                deviceFingerprint: new string('a', 64),
+                post: a => a(),
                 null,
                 null,
                 false,

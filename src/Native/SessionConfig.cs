@@ -38,3 +38,9 @@ internal sealed record SessionConfig(
         ["startLevel"] = (int)StartLevel.None,
     });
 }
+
+/// <summary>The level the sender starts its stream at; None leaves the choice to the sender.</summary>
+internal enum StartLevel
+{
+    None,
+}

@@ -162,7 +162,7 @@ internal sealed class FileTransfers
         string from = ready.From.Length > 0 ? ready.From : target.BoardName;
         string title = ready.Count == 1 ? Loc.Get("files_one") : Loc.Format("files_count", ready.Count);
         var config = new FileConfig(target.Host, target.Port, target.ExpectedBoard, _deviceName(),
-            Files: null, Ready: ready.Id, Folder: _folder());
+            Paths: null, PullId: ready.Id, Folder: _folder());
         Track(_factory(config), Loc.Format("files_receiving", title, from), false, from);
     }
 

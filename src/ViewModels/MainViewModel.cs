@@ -719,7 +719,7 @@ internal sealed class MainViewModel : ObservableObject
         var sameName = found.GroupBy(b => BoardIdentity.NameKey(b.Name))
             .Where(g => g.Count() > 1).Select(g => g.Key).ToHashSet();
         foreach (var b in found)
-            Boards.Add(new BoardItem(b, viewMode: ViewMode, WarningFor(b, sameName), canView: _openView is not null));
+            Boards.Add(new BoardItem(b, viewing: ViewMode, WarningFor(b, sameName), canView: _openView is not null));
         Raise(nameof(NoBoards));
     }
 

@@ -25,4 +25,5 @@ internal enum ViewPhase
     Showing,
     Stopped,
     Failed,
+    Closing,
 }
