@@ -80,4 +80,14 @@ public class ServicesTests
         Assert.False(Pin.IsComplete("123"));
         Assert.False(Pin.IsComplete("١٢٣٤"));
     }
+
+    [Fact]
+    public void Licences_ShowTheRuntimesTextsAndNameTheMissingOnes()
+    {
+        var items = LicenseCatalog.Load();
+        Assert.Equal(LicenseCatalog.Names, items.Select(i => i.Name));
+        Assert.Contains("MIT", items[0].Text);
+        Assert.DoesNotContain("is missing]", items[0].Text);
+        Assert.Equal("[BSD-libopus.txt is missing]", items[1].Text);
+    }
 }
