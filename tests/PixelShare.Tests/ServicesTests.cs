@@ -23,7 +23,8 @@ public class ServicesTests
             loaded.ControlBoards["id"].Allowed, loaded.ControlBoards["id"].Name));
 
         File.WriteAllText(path, "{ not json");
-        Assert.Equal(("", -1, true), (store.Load().DeviceName, store.Load().Monitor, store.Load().AllowControl));
+        var fallback = store.Load();
+        Assert.Equal(("", -1, true), (fallback.DeviceName, fallback.Monitor, fallback.AllowControl));
     }
 
     private static UpdateInfo? Feed(string json) => UpdateChecker.Parse(System.Text.Encoding.UTF8.GetBytes(json), new Version(2, 1));
