@@ -88,7 +88,7 @@ public partial class App : Application
         };
         _vm.LanguageApplied += _ => Rebuild();
 
-        _ = SendTo.Listen(p => Dispatcher.InvokeAsync(() => _vm.SendToFiles(p)), _pipe.Token);
+        _ = SendTo.Listen(p => Dispatcher.InvokeAsync(() => { ShowWindow(); _vm.SendToFiles(p); }), _pipe.Token);
         if (paths.Count > 0) _vm.SendToFiles(paths);
 
         var url = UpdateChecker.ConfiguredUrl();

@@ -113,7 +113,8 @@ internal static class CoreApi
     /// The callback is not stored here, so the caller must keep it referenced for as long as the
     /// returned handle is open.
     /// </summary>
-    public static IntPtr SenderStart(string configJson, EventCallback callback) => ps_sender_start(configJson, callback, IntPtr.Zero);
+    public static IntPtr SenderStart(string configJson, EventCallback callback) =>
+        IsAvailable() ? ps_sender_start(configJson, callback, IntPtr.Zero) : IntPtr.Zero;
 
     public static void SenderStartCast(IntPtr s) => ps_sender_start_cast(s);
 
@@ -142,7 +143,8 @@ internal static class CoreApi
     /// The callback is not stored here, so the caller must keep it referenced for as long as the
     /// returned handle is open.
     /// </summary>
-    public static IntPtr ViewerStart(string configJson, EventCallback callback) => ps_viewer_start(configJson, callback, IntPtr.Zero);
+    public static IntPtr ViewerStart(string configJson, EventCallback callback) =>
+        IsAvailable() ? ps_viewer_start(configJson, callback, IntPtr.Zero) : IntPtr.Zero;
 
     public static IntPtr ViewerCreateView(IntPtr v, IntPtr parent) => ps_viewer_create_view(v, parent);
 
@@ -174,7 +176,8 @@ internal static class CoreApi
     /// The callback is not stored here, so the caller must keep it referenced for as long as the
     /// returned handle is open.
     /// </summary>
-    public static IntPtr FilesStart(string configJson, EventCallback callback) => ps_files_start(configJson, callback, IntPtr.Zero);
+    public static IntPtr FilesStart(string configJson, EventCallback callback) =>
+        IsAvailable() ? ps_files_start(configJson, callback, IntPtr.Zero) : IntPtr.Zero;
 
     public static void FilesCancel(IntPtr f) => ps_files_cancel(f);
 
