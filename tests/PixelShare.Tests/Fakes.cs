@@ -27,3 +27,10 @@ internal sealed class FakeOpener : IFileOpener
     public void Notify(string title, string text, Action? onClick) => Notices.Add(title);
     public bool MarkFromNetwork(string path) => true;
 }
+
+/// <summary>Runs each posted event at once, so a session's events arrive one after another in the
+/// engine's order, as on the UI thread. The thread pool may run two posts at the same time.</summary>
+internal sealed class InOrderContext : SynchronizationContext
+{
+    public override void Post(SendOrPostCallback d, object? state) => d(state);
+}
