@@ -165,13 +165,21 @@ static int config_true(const char *json, const char *key)
     return p && strncmp(p, "true", 4) == 0;
 }
 
-static session *open_session(const char *config, ps_callback callback, void *user)
+static session *new_session(ps_callback callback, void *user)
 {
     session *s = calloc(1, sizeof *s);
     if (!s) return NULL;
     s->callback = callback;
     s->user = user;
     s->zoom = 1;
+    return s;
+}
+
+/* A sender or viewer: it connects at once and names the board. */
+static session *open_session(const char *config, ps_callback callback, void *user)
+{
+    session *s = new_session(callback, user);
+    if (!s) return NULL;
     char *expected = config_string(config, "expectedBoard"), *host = config_string(config, "host");
     int hex = expected && strlen(expected) == 64 && strspn(expected, "0123456789abcdefABCDEF") == 64;
     if (hex) strcpy(s->fingerprint, expected);
@@ -350,31 +358,37 @@ static long long file_size(const char *path)
     return (info.st_mode & S_IFMT) == S_IFREG ? (long long)info.st_size : -1;
 }
 
+/* The next string of the JSON array that *q walks (from its '['), allocated, or NULL past its end. */
+static char *next_path(const char **q)
+{
+    if (**q == '[' || **q == ',') (*q)++;
+    return **q == '"' ? read_string(*q, q) : NULL;
+}
+
 API session *CALL ps_files_start(const char *config, ps_callback callback, void *user)
 {
-    session *s = calloc(1, sizeof *s);
+    session *s = new_session(callback, user);
     if (!s) return NULL;
-    s->callback = callback;
-    s->user = user;
-    const char *p = find(config, "paths");
-    if (!p) { files(s, "failed", "not_found"); return s; } /* a pull: there is no board to pull from */
+    const char *paths = find(config, "paths"), *q = paths;
+    if (!paths) { files(s, "failed", "not_found"); return s; } /* a pull: there is no board to pull from */
     files(s, "connecting", "");
     files(s, "sending", "");
     int count = 0;
-    long long total = 0, size;
-    for (const char *q = p + 1; *q == '"' || *q == ','; count++) {
-        char *path = read_string(*q == ',' ? q + 1 : q, &q);
-        size = path ? file_size(path) : -1;
+    long long total = 0, *sizes = NULL, *grown;
+    for (char *path; (path = next_path(&q)); count++) {
+        long long size = file_size(path);
         free(path);
-        if (size < 0) { files(s, "failed", "read_failed"); return s; }
-        total += size;
+        grown = size < 0 ? NULL : realloc(sizes, sizeof *sizes * (size_t)(count + 1));
+        if (!grown) { free(sizes); files(s, "failed", "read_failed"); return s; }
+        sizes = grown;
+        total += sizes[count] = size;
     }
     long long done = 0;
-    int index = 0;
-    for (const char *q = p + 1; *q == '"' || *q == ','; index++) {
-        char *path = read_string(*q == ',' ? q + 1 : q, &q);
+    q = paths;
+    for (int index = 0; index < count; index++) {
+        char *path = next_path(&q);
         if (!path) break;
-        done += file_size(path);
+        done += sizes[index];
         const char *name = path;
         for (const char *c = path; *c; c++) if (*c == '/' || *c == '\\') name = c + 1;
         char *escaped = escape(name);
@@ -383,6 +397,7 @@ API session *CALL ps_files_start(const char *config, ps_callback callback, void 
         free(escaped);
         free(path);
     }
+    free(sizes);
     files(s, "done", "");
     return s;
 }
