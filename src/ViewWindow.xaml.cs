@@ -17,6 +17,7 @@ public partial class ViewWindow
     private WindowState _savedState;
     private WindowStyle _savedStyle;
     private ResizeMode _savedResize;
+    private bool _escapeLeftFullScreen;
 
     internal ViewWindow(ViewViewModel vm)
     {
@@ -82,6 +83,7 @@ public partial class ViewWindow
         if (e.Key == Key.Escape && _fullScreen)
         {
             SetFullScreen(false);
+            _escapeLeftFullScreen = true;
             e.Handled = true;
             return;
         }
@@ -111,8 +113,14 @@ public partial class ViewWindow
     private void OnKeyUp(object sender, KeyEventArgs e)
     {
         var key = ViewKeys.RealKey(e.Key, e.SystemKey);
-        // F11 key-down is never relayed, so its release is not relayed either.
+        // F11 key-down is never relayed, so its release is not relayed either; nor is the
+        // release of an Escape whose key-down left full screen.
         if (key == Key.None || key == Key.F11) return;
+        if (key == Key.Escape && _escapeLeftFullScreen)
+        {
+            _escapeLeftFullScreen = false;
+            return;
+        }
         var vk = KeyInterop.VirtualKeyFromKey(key);
         if (_vm.Session.SendKey(down: false, vk, ViewKeys.Modifiers(Keyboard.Modifiers), repeat: false))
             e.Handled = true;
@@ -147,8 +155,9 @@ public partial class ViewWindow
         }
         else
         {
-            // Style and resize mode are restored before the state, so a saved Maximized state
-            // comes back with its border.
+            // Leave Maximized first, as on the way in, so a saved Maximized state is applied again
+            // to the bordered window and takes the work area rather than the full-screen bounds.
+            WindowState = WindowState.Normal;
             WindowStyle = _savedStyle;
             ResizeMode = _savedResize;
             WindowState = _savedState;

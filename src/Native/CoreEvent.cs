@@ -32,19 +32,22 @@ internal abstract record CoreEvent
 
             int I(string k)
             {
-                // A missing key, or a number with a fraction or outside the Int32 range, reads as
-                // 0.
-                return root.TryGetProperty(k, out var v) && v.TryGetInt32(out var n) ? n : 0;
+                // A missing key, a value that is not a number (TryGetInt32 would throw on it), or a
+                // number with a fraction or outside the Int32 range, reads as 0.
+                return root.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number &&
+                       v.TryGetInt32(out var n) ? n : 0;
             }
 
             double D(string k)
             {
-                return root.TryGetProperty(k, out var v) && v.TryGetDouble(out var n) ? n : 0;
+                return root.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number &&
+                       v.TryGetDouble(out var n) ? n : 0;
             }
 
             long L(string k)
             {
-                return root.TryGetProperty(k, out var v) && v.TryGetInt64(out var n) ? n : 0;
+                return root.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number &&
+                       v.TryGetInt64(out var n) ? n : 0;
             }
 
             // Must run before any helper is called. TryGetProperty throws

@@ -119,10 +119,11 @@ internal sealed class ViewSession : IViewSession
     /// <summary>Save the latest picture. Works without the embedded surface.</summary>
     public bool Snapshot(string path)
     {
-        IntPtr handle;
-        // A closed or unstarted session returns false without a native call.
-        lock (_lock) handle = _closed ? IntPtr.Zero : _handle;
-        return handle != IntPtr.Zero && CoreApi.ViewerSnapshot(handle, path);
+        var saved = false;
+        // A closed or unstarted session returns false without a native call. The call runs under
+        // the lock, so CloseAsync cannot release the handle while it is saving.
+        With(h => saved = CoreApi.ViewerSnapshot(h, path));
+        return saved;
     }
 
     public Task CloseAsync()

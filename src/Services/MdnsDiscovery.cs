@@ -68,13 +68,14 @@ internal sealed class MdnsDiscovery : IDisposable
                         // interface. Port 0 takes an ephemeral port, so it never clashes with the
                         // listener on 5353.
                         var one = new UdpClient(new IPEndPoint(iface.Address, 0));
+                        // Kept before the options are set, so a socket whose options fail is still
+                        // disposed at the end of the round. Each socket is also registered in
+                        // `_open`, so Stop can dispose it even halfway through a round.
+                        sockets.Add(one);
+                        lock (_sockets) _open.Add(one);
                         one.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface,
                             iface.Address.GetAddressBytes());
                         one.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 255);
-                        sockets.Add(one);
-                        // Each socket is also registered in `_open`, so Stop can dispose it even
-                        // halfway through a round.
-                        lock (_sockets) _open.Add(one);
                         _ = Task.Run(() => ReceiveLoopAsync(one, ct), ct);
                         // 12 is the PTR record type.
                         await one.SendAsync(DnsMessage.Query(MdnsBrowser.ServiceName, 12, false), new IPEndPoint(Group, MdnsPort), ct);
@@ -104,7 +105,8 @@ internal sealed class MdnsDiscovery : IDisposable
         try
         {
             // Every interface, so announcements arriving on any of them are heard.
-            var any = new UdpClient(AddressFamily.InterNetwork) { ExclusiveAddressUse = false };
+            // Disposed on every way out, a failed bind included.
+            using var any = new UdpClient(AddressFamily.InterNetwork) { ExclusiveAddressUse = false };
             // ReuseAddress lets this socket share port 5353 with other mDNS software on the
             // machine. Without it the bind throws and discovery finds nothing.
             any.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);

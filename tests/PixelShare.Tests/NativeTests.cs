@@ -17,6 +17,8 @@ public class NativeTests
         { """{"e":"control","active":"true"}""", new CoreEvent.Control(false) },
         { """{"e":"stats","fps":58.5,"kbps":8000,"sendDelayMs":2.5,"encoded":10,"skipped":1,"level":2}""",
             new CoreEvent.Stats(58.5, 8000, 2.5, 10, 1, 2) },
+        { """{"e":"stats","fps":null,"kbps":"8000","sendDelayMs":2.5,"encoded":"10","skipped":null,"level":2}""",
+            new CoreEvent.Stats(0, 0, 2.5, 0, 0, 2) },
         { """{"e":"view","codec":"video/avc","width":2560,"height":1440,"fps":30,"prompt":true}""",
             new CoreEvent.View("video/avc", 2560, 1440, 30, true) },
         { """{"e":"control_state","state":"busy","by":"Ann","reason":""}""", new CoreEvent.ControlState("busy", "Ann", "") },
@@ -27,6 +29,8 @@ public class NativeTests
         { """{"e":"files","state":"failed","detail":"no_space"}""", new CoreEvent.FilesState("failed", "no_space") },
         { """{"e":"files_progress","done":5,"total":6000000000,"index":1,"count":2,"name":"a.pdf"}""",
             new CoreEvent.FilesProgress(5, 6000000000, 1, 2, "a.pdf") },
+        { """{"e":"files_progress","done":"5","total":null,"index":1,"count":2,"name":"a.pdf"}""",
+            new CoreEvent.FilesProgress(0, 0, 1, 2, "a.pdf") },
         { """{"e":"file_saved","path":"C:\\in\\a.pdf"}""", new CoreEvent.FileSaved(@"C:\in\a.pdf") },
     };
 
