@@ -38,7 +38,7 @@ internal sealed record MonitorInfo(
                 string S(string k) => m.TryGetProperty(k, out var v)
                     && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
                 int I(string k) => m.TryGetProperty(k, out var v)
-                    && v.TryGetInt32(out var n) ? n : 0;
+                    && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n) ? n : 0;
 
                 list.Add(new MonitorInfo(I("index"), S("name"), S("adapter"),
                     I("x"), I("y"), I("width"), I("height"),

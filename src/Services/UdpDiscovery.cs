@@ -49,10 +49,12 @@ internal static class UdpDiscovery
                 return null;
             var name = root.TryGetProperty("name", out var n) && n.ValueKind == JsonValueKind.String
                 ? n.GetString()! : "";
-            // A missing or non-Int32 port falls back to 47800. The value is not range-checked
-            // here.
-            var port = root.TryGetProperty("port", out var p) && p.TryGetInt32(out var pv) ? pv : 47800;
-            var free = root.TryGetProperty("freeTiles", out var f) && f.TryGetInt32(out var fv) ? fv : 4;
+            // A missing, non-number or non-Int32 port falls back to 47800. The value is not
+            // range-checked here.
+            var port = root.TryGetProperty("port", out var p) && p.ValueKind == JsonValueKind.Number &&
+                       p.TryGetInt32(out var pv) ? pv : 47800;
+            var free = root.TryGetProperty("freeTiles", out var f) && f.ValueKind == JsonValueKind.Number &&
+                       f.TryGetInt32(out var fv) ? fv : 4;
             string? code = root.TryGetProperty("code", out var c) && c.ValueKind == JsonValueKind.String
                 ? c.GetString() : null;
             // Only a JSON true sets pin. Strings like "true" or the number 1 read as false.

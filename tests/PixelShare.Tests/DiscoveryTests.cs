@@ -43,6 +43,8 @@ public class DiscoveryTests
         Assert.Null(UdpDiscovery.ParseAnswer(Packet(0x41, "{\"name\":\"x\"}"), "a"));
         Assert.Null(UdpDiscovery.ParseAnswer(Packet(0x41, "[\"id\"]"), "a"));
         Assert.Equal("a1b2c3d4", UdpDiscovery.ParseAnswer(UdpDiscovery.AnswerPacket("a1b2c3d4e5", ""), "a")!.Name);
+        Assert.Equal(new FoundBoard("x", "x", "a", 47800, 4, null!, false),
+            UdpDiscovery.ParseAnswer(Packet(0x41, "{\"id\":\"x\",\"port\":\"1\",\"freeTiles\":null}"), "a"));
     }
 
     private static byte[] Announce(uint ttl) => DnsMessage.Response(

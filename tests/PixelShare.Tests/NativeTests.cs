@@ -75,10 +75,12 @@ public class NativeTests
         var list = MonitorInfo.ParseList("""
             [{"index":0,"name":"A","adapter":"G","x":0,"y":0,"width":1920,"height":1080,"primary":true},
              {"index":1,"name":5,"x":-1920,"y":0,"width":1920,"height":1080},
+             {"index":"2","x":null},
              7,
              {"index":2}]
             """);
-        Assert.Equal([new MonitorInfo(0, "A", "G", 0, 0, 1920, 1080, true), new MonitorInfo(1, "", "", -1920, 0, 1920, 1080, false)], list);
+        Assert.Equal([new MonitorInfo(0, "A", "G", 0, 0, 1920, 1080, true), new MonitorInfo(1, "", "", -1920, 0, 1920, 1080, false),
+            new MonitorInfo(0, "", "", 0, 0, 0, 0, false)], list);
         Assert.Equal(1, MonitorInfo.IndexAt(list, -100, 500));
         Assert.Equal(0, MonitorInfo.IndexAt(list, 0, 0));
         Assert.Equal(-1, MonitorInfo.IndexAt(list, 1920, 0));
