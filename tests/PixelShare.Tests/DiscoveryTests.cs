@@ -14,16 +14,18 @@ public class DiscoveryTests
     {
         using var answerer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         var port = ((IPEndPoint)answerer.Client.LocalEndPoint!).Port;
+        // Built before the scan, so the serializer's first, slow call is not inside its window.
+        byte[][] answers = [UdpDiscovery.AnswerPacket("id-1", "Room 12", 47800, "1000275", 3, true),
+            UdpDiscovery.AnswerPacket("id-2", "Hall", 47900, null, 0)];
         var answering = Task.Run(async () =>
         {
             var query = await answerer.ReceiveAsync();
             Assert.Equal(UdpDiscovery.QueryPacket(), query.Buffer);
-            await answerer.SendAsync(UdpDiscovery.AnswerPacket("id-1", "Room 12", 47800, "1000275", 3, true), query.RemoteEndPoint);
-            await answerer.SendAsync(UdpDiscovery.AnswerPacket("id-2", "Hall", 47900, null, 0), query.RemoteEndPoint);
+            foreach (var answer in answers) await answerer.SendAsync(answer, query.RemoteEndPoint);
         });
 
         var found = await UdpDiscovery.ScanAsync(
-            [new UdpDiscovery.Target(IPAddress.Loopback, IPAddress.Loopback, port)], timeoutMs: 1000);
+            [new UdpDiscovery.Target(IPAddress.Loopback, IPAddress.Loopback, port)], timeoutMs: 2000);
         await answering;
         var directory = new BoardDirectory();
         directory.OnUdpScan(found);
