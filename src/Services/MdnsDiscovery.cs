@@ -77,8 +77,7 @@ internal sealed class MdnsDiscovery : IDisposable
                             iface.Address.GetAddressBytes());
                         one.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 255);
                         _ = Task.Run(() => ReceiveLoopAsync(one, ct), ct);
-                        // 12 is the PTR record type.
-                        await one.SendAsync(DnsMessage.Query(MdnsBrowser.ServiceName, 12, false), new IPEndPoint(Group, MdnsPort), ct);
+                        await one.SendAsync(DnsMessage.Query(MdnsBrowser.ServiceName, DnsMessage.TypePtr, false), new IPEndPoint(Group, MdnsPort), ct);
                     }
                     catch (SocketException) { /* that interface can't do multicast — ignore it */ }
                 }
@@ -142,8 +141,7 @@ internal sealed class MdnsDiscovery : IDisposable
                 // be asked at most once a second.
                 foreach (var host in hosts.Take(4).Where(ShouldAsk))
                 {
-                    // 1 is the A record type.
-                    try { await socket.SendAsync(DnsMessage.Query(host, 1, false), new IPEndPoint(Group, MdnsPort), ct); }
+                    try { await socket.SendAsync(DnsMessage.Query(host, DnsMessage.TypeA, false), new IPEndPoint(Group, MdnsPort), ct); }
                     catch (SocketException) { }
                 }
                 PublishSoon();
