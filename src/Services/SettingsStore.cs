@@ -28,7 +28,7 @@ internal sealed class AppSettings
 
     public bool SendSound { get; set; } = true;
 
-    /// <summary>"" for the default, or a <see cref="CodecNames"/> key.</summary>
+    /// <summary>"" for the default, or "avc" or "hevc".</summary>
     public string PreferCodec { get; set; } = "";
 
     public string Language { get; set; } = "";
@@ -51,7 +51,7 @@ internal sealed class SettingsStore
         => _path = path ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PixelShare", "settings.json");
 
-    public string Path_ => _path;
+    public string FilePath => _path;
 
     public AppSettings Load()
     {
