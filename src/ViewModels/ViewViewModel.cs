@@ -181,7 +181,7 @@ internal sealed class ViewViewModel : ObservableObject
                                       //   otherwise "could not connect".
     private string _statusTitle = "";
     private string _statusDetail = "";
-    private string _control = ViewViewModel.ViewOnly;   // granted / view_only / pending / busy / unavailable
+    private string _control = ViewOnly;   // granted / view_only / pending / busy / unavailable
     private string _controller = "";
     private double _zoom = 1.0;
     private string _statsText = "";
@@ -235,7 +235,7 @@ internal sealed class ViewViewModel : ObservableObject
             Raise(nameof(ShowCloseButton));
             Raise(nameof(ShowDisconnect));
             // IsControlling reads the phase, so the control properties are raised here too.
-            RaiseControl();                         // IsControlling reads the phase
+            RaiseControl();
             CommandManager.InvalidateRequerySuggested();
         }
     }
@@ -269,7 +269,7 @@ internal sealed class ViewViewModel : ObservableObject
     /// <summary>granted / view_only / pending / busy / unavailable.</summary>
     public string Control => _control;
     /// <summary>This window holds control of the board while connected.</summary>
-    public bool IsControlling => _control == ViewViewModel.Granted && IsConnectedForView;
+    public bool IsControlling => _control == Granted && IsConnectedForView;
 
     /// <summary>
     /// Only Starting and Showing count, so the badge is empty and IsControlling false during PIN,
@@ -282,9 +282,9 @@ internal sealed class ViewViewModel : ObservableObject
         ? ""
         : _control switch
         {
-            ViewViewModel.Granted => "",
-            ViewViewModel.Pending => Loc.Get("control_pending"),
-            ViewViewModel.Busy => Loc.Format("control_busy",
+            Granted => "",
+            Pending => Loc.Get("control_pending"),
+            Busy => Loc.Format("control_busy",
                 _controller.Length > 0 ? _controller : Loc.Get("control_someone")),
             _ => Loc.Get("control_view_only"),
         };
@@ -427,7 +427,7 @@ internal sealed class ViewViewModel : ObservableObject
                 Zoom = 1;
                 // _control is written without RaiseControl; the phase change to Stopped in
                 // SetStatus raises the control properties.
-                _control = ViewViewModel.ViewOnly;
+                _control = ViewOnly;
                 // Zoom is reset first. Move mode is then forced off in the field and raised by
                 // hand.
                 _moveMode = false;
@@ -454,15 +454,15 @@ internal sealed class ViewViewModel : ObservableObject
     {
         // Worked out before _control is overwritten, because it compares the old state with the
         // new one.
-        bool askAgain = _control == ViewViewModel.Busy && state == ViewViewModel.ViewOnly &&
+        bool askAgain = _control == Busy && state == ViewOnly &&
             reason.Length == 0 && IsConnectedForView;
 
-        _control = state is ViewViewModel.Granted or ViewViewModel.Pending
-            or ViewViewModel.Busy or ViewViewModel.Unavailable ? state : ViewViewModel.ViewOnly;
+        _control = state is Granted or Pending
+            or Busy or Unavailable ? state : ViewOnly;
         // The holder's name is kept only while busy.
-        _controller = state == ViewViewModel.Busy ? by : "";
+        _controller = state == Busy ? by : "";
         // Losing control also ends move mode, in the session too.
-        if (_control != ViewViewModel.Granted && _moveMode) { _moveMode = false; _session.SetMoveMode(false); Raise(nameof(MoveMode)); }
+        if (_control != Granted && _moveMode) { _moveMode = false; _session.SetMoveMode(false); Raise(nameof(MoveMode)); }
         RaiseControl();
 
         // Asked only after the view_only state has been raised.
@@ -512,7 +512,7 @@ internal sealed class ViewViewModel : ObservableObject
             return;
         }
         StatsText = "";
-        _control = ViewViewModel.ViewOnly;
+        _control = ViewOnly;
         // a changed certificate is passed on here, unless discovery already named the board
         if (detail.StartsWith("board_changed", StringComparison.Ordinal) && !_expectedFromDiscovery)
             _rememberBoard(detail);
