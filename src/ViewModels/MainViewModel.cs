@@ -838,7 +838,7 @@ internal sealed class MainViewModel : ObservableObject
     {
         // A hard mismatch stops the connection before anything is streamed,
         // so the box must come up before the connection and not from an error.
-        var path = IsFingerprint(board.Id) ? board.Id : "";
+        var expected = IsFingerprint(board.Id) ? board.Id : "";
         // A non-empty result is the earlier trusted id, kept as the old id on the warning card.
         var known = BoardIdentity.KnownOtherId(_settings, board);
         if (known.Length > 0)
@@ -849,8 +849,8 @@ internal sealed class MainViewModel : ObservableObject
             SetChange(new BoardChange(board.Address, board.Port, board.Name, known, board.Id, FromList: true, View: ViewMode));
             return;
         }
-        if (ViewMode) { OpenView(board.Address, board.Port, path, board.Name); return; }
-        Connect(board.Address, board.Port, path, board.Name);
+        if (ViewMode) { OpenView(board.Address, board.Port, expected, board.Name); return; }
+        Connect(board.Address, board.Port, expected, board.Name);
     }
 
     private void OpenView(string host, int port, string expectedFromDiscovery, string displayName)
@@ -928,10 +928,10 @@ internal sealed class MainViewModel : ObservableObject
         _expectedFromDiscovery = expectedFromDiscovery.Length > 0;
         _wasConnected = false;
         // The id announced by discovery wins over the one learned for this address.
-        var settingsKey = expectedFromDiscovery.Length > 0 ? expectedFromDiscovery : _settings.KnownBoards.GetValueOrDefault(host, "");
+        var expectedBoard = expectedFromDiscovery.Length > 0 ? expectedFromDiscovery : _settings.KnownBoards.GetValueOrDefault(host, "");
         // Reading SelectedMonitorIndex can rebuild the monitor list when no monitor was picked, to
         // follow the window.
-        var config = new SessionConfig(host, port, settingsKey, _settings.DeviceName, SelectedMonitorIndex, _settings.PreferCodec, _settings.AllowControl, _settings.MouseMode, _settings.SendSound);
+        var config = new SessionConfig(host, port, expectedBoard, _settings.DeviceName, SelectedMonitorIndex, _settings.PreferCodec, _settings.AllowControl, _settings.MouseMode, _settings.SendSound);
         var session = _factory(config);
         // The handler keeps its own session so OnEvent can tell a late event from an old
         // connection apart from the current one.
