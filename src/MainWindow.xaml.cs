@@ -141,5 +141,5 @@ public partial class MainWindow : Window
         return MonitorInfo.IndexAt(monitors, (rect.Left + rect.Right) / 2, (rect.Top + rect.Bottom) / 2);
     }
 
-    internal System.Windows.Rect? StartPlace { get; set; }
+    internal Rect? StartPlace { get; set; }
 }

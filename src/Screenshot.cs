@@ -169,7 +169,7 @@ internal sealed record Screenshot(string Path, string State, int Width, int Heig
                 case "board-newid":
                     model.ConnectToBoard(Demo.Boards[0]); break;
                 case "update":
-                    model.SetUpdate(new Services.UpdateInfo(new Version(0, 2, 0), "https://example.com/")); break;
+                    model.SetUpdate(new UpdateInfo(new Version(0, 2, 0), "https://example.com/")); break;
                 case "error":
                     // The "error" state connects through the typed code path instead of a listed
                     // board.
@@ -219,7 +219,7 @@ internal sealed class BoardViewHost : System.Windows.Interop.HwndHost
 
     public BoardViewHost(IViewSession session) => _session = session;
 
-    protected override System.Runtime.InteropServices.HandleRef BuildWindowCore(System.Runtime.InteropServices.HandleRef hwndParent)
+    protected override HandleRef BuildWindowCore(HandleRef hwndParent)
     {
         _child = _session.CreateView(hwndParent.Handle);
         if (_child == IntPtr.Zero)
@@ -227,10 +227,10 @@ internal sealed class BoardViewHost : System.Windows.Interop.HwndHost
             _placeholder = true;
             _child = CreateWindowEx(0, "STATIC", "", WsChild | WsVisible, 0, 0, 1, 1, hwndParent.Handle, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
         }
-        return new System.Runtime.InteropServices.HandleRef(this, _child);
+        return new HandleRef(this, _child);
     }
 
-    protected override void DestroyWindowCore(System.Runtime.InteropServices.HandleRef hwnd)
+    protected override void DestroyWindowCore(HandleRef hwnd)
     {
         // Only the placeholder was created here; the session's own view is torn down by the
         // session.

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
-using KeyInterop = System.Windows.Input.KeyInterop;
 using PixelShare.ViewModels;
 
 namespace PixelShare;
@@ -132,7 +131,7 @@ public partial class ViewWindow
             e.Handled = true;
     }
 
-    private void OnFullScreenClick(object sender, System.Windows.RoutedEventArgs e)
+    private void OnFullScreenClick(object sender, RoutedEventArgs e)
         => SetFullScreen(!_fullScreen);
 
     private void SetFullScreen(bool on)
