@@ -100,7 +100,7 @@ internal sealed class MdnsBrowser
         lock (_lock)
         {
             // Expired entries are dropped at the moment the list is asked for.
-            foreach (var host in _instances.Where(e => e.Value <= now).Select(e => e.Key).ToList()) Forget(host);
+            foreach (var instance in _instances.Where(e => e.Value <= now).Select(e => e.Key).ToList()) Forget(instance);
             foreach (var name in _srv.Where(e => e.Value.Expires <= now).Select(e => e.Key).ToList()) _srv.Remove(name);
             foreach (var name in _txt.Where(e => e.Value.Expires <= now).Select(e => e.Key).ToList()) _txt.Remove(name);
             foreach (var name in _addr.Where(e => e.Value.Expires <= now).Select(e => e.Key).ToList()) _addr.Remove(name);

@@ -796,16 +796,16 @@ internal sealed class MainViewModel : ObservableObject
         // What the window is on counts only when nothing is chosen.
         var wanted = _settings.Monitor >= 0 ? _settings.Monitor : _windowMonitor();
         Monitors.Clear();
-        MonitorItem? window = null;
+        MonitorItem? selected = null;
         foreach (var info in current)
         {
             var item = new MonitorItem(info, OnMonitorSelected);
             Monitors.Add(item);
-            if (info.Index == wanted || (wanted < 0 && info.Primary)) window = item;
+            if (info.Index == wanted || (wanted < 0 && info.Primary)) selected = item;
         }
         // Falls back to the primary monitor, else the first one there is.
-        window ??= Monitors.FirstOrDefault(i => i.Info.Primary) ?? Monitors.FirstOrDefault();
-        window?.SetSelectedSilently(true);
+        selected ??= Monitors.FirstOrDefault(i => i.Info.Primary) ?? Monitors.FirstOrDefault();
+        selected?.SetSelectedSilently(true);
         Raise(nameof(ShowMonitors));
     }
 
